@@ -1434,4 +1434,44 @@ namespace PririRex
             catch (Exception) { }
         }
     }
+
+    static class Program
+    {
+        [STAThread]
+        static int Main(string[] args)
+        {
+            // The elevated helper that Install starts with runas opens no window.
+            if (args.Length == 2 && args[0] == "--setup") return Setup(args[1]);
+            Application.EnableVisualStyles();
+            Application.Run(new PatcherForm(args.Length > 0 && args[0] == "--uninstall"));
+            return 0;
+        }
+
+        // Creates the install folder and lets the built-in Users group modify it, so the copy that
+        // waits on this one can write into it without elevation. Only a folder the install itself
+        // would take is touched.
+        static int Setup(string dir)
+        {
+            try
+            {
+                if (!PatcherForm.SafeInstallDir(dir)) return 2;
+                var info = Directory.CreateDirectory(dir);
+                var acl = info.GetAccessControl();
+                acl.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
+                    new System.Security.Principal.SecurityIdentifier(System.Security.Principal.WellKnownSidType.BuiltinUsersSid, null),
+                    System.Security.AccessControl.FileSystemRights.Modify,
+                    System.Security.AccessControl.InheritanceFlags.ContainerInherit | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
+                    System.Security.AccessControl.PropagationFlags.None, System.Security.AccessControl.AccessControlType.Allow));
+                info.SetAccessControl(acl);
+                return 0;
+            }
+            catch (Exception) { return 1; }
+        }
+    }
+
+    // An error whose message is already in the player's words.
+    class PlayerError : Exception
+    {
+        public PlayerError(string message) : base(message) { }
+    }
 }
