@@ -927,7 +927,7 @@ namespace PririRex
             var m = SignedManifest();
             int version = Convert.ToInt32(m["version"]);
 
-            Row(0, "online", "green"); Row(1, version.ToString(), "green");
+            Row(1, version.ToString(), "green");
             var files = ((Dictionary<string, object>)m["files"])
                 .ToDictionary(kv => kv.Key, kv => (object[])kv.Value);
             // Every entry is vetted before anything is written.
@@ -1075,6 +1075,8 @@ namespace PririRex
             // Step 3 is past the last of the three steps, so every step shows as done.
             Step(3);
             RemoveGone(files.Keys);
+            // The release may have just brought the game's settings file.
+            Settings();
 
             // These two helper files are deleted unless the release itself still lists them.
             foreach (string aux in new[] { "update.bat", ".update_cache.json" })
