@@ -38,19 +38,19 @@ namespace PririRex
             {
                 Make("Rezoluție", new[] { "WIDTH", "HEIGHT" }, Sizes.Select(s => s.Split('x')).ToArray(), Sizes),
                 Make("Ecran", new[] { "WINDOWED" }, new[] { new[] { "0" }, new[] { "1" } }, new[] { "Complet", "Fereastră" }),
-                Make("Umbre", new[] { "SHADOW_LEVEL" }, Range(0, 5, 1, "0"),
+                Make("Umbre", new[] { "SHADOW_LEVEL" }, Range(6, 1, "0"),
                      new[] { "Fără", "Minime", "Slabe", "Medii", "Înalte", "Maxime" }),
-                Make("Muzică", new[] { "MUSIC_VOLUME" }, Range(0, 1, 0.1, "0.0"),
+                Make("Muzică", new[] { "MUSIC_VOLUME" }, Range(11, 0.1, "0.0"),
                      Enumerable.Range(0, 11).Select(i => i * 10 + "%").ToArray()),
-                Make("Sunet", new[] { "VOICE_VOLUME" }, Range(0, 5, 1, "0"),
+                Make("Sunet", new[] { "VOICE_VOLUME" }, Range(6, 1, "0"),
                      Enumerable.Range(0, 6).Select(i => i + " / 5").ToArray()),
             };
         }
 
-        static string[][] Range(double from, double to, double step, string format)
+        // count values from 0, step apart, written as the file writes them.
+        static string[][] Range(int count, double step, string format)
         {
-            int n = (int)Math.Round((to - from) / step);
-            return Enumerable.Range(0, n + 1).Select(i => new[] { (from + i * step).ToString(format, CultureInfo.InvariantCulture) }).ToArray();
+            return Enumerable.Range(0, count).Select(i => new[] { (i * step).ToString(format, CultureInfo.InvariantCulture) }).ToArray();
         }
 
         Option Make(string name, string[] keys, string[][] choices, string[] labels)

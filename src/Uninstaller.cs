@@ -51,10 +51,12 @@ namespace PririRex
         static bool Clear(string dir, string keep)
         {
             bool clean = true;
-            foreach (string file in Directory.GetFiles(dir))
+            string[] files = null, subs = null;
+            if (!Try(delegate { files = Directory.GetFiles(dir); subs = Directory.GetDirectories(dir); })) return false;
+            foreach (string file in files)
                 if (!string.Equals(file, keep, StringComparison.OrdinalIgnoreCase))
                     clean &= Try(delegate { File.SetAttributes(file, FileAttributes.Normal); File.Delete(file); });
-            foreach (string sub in Directory.GetDirectories(dir))
+            foreach (string sub in subs)
             {
                 if ((File.GetAttributes(sub) & FileAttributes.ReparsePoint) == 0) clean &= Clear(sub, keep);
                 // A folder that still holds this exe stays for the helper.
