@@ -759,7 +759,7 @@ namespace PririRex
             });
         }
 
-        static bool Installed(string dir)
+        public static bool Installed(string dir)
         {
             return dir != null && (File.Exists(Path.Combine(dir, "metin2client.exe")) ||
                                    File.Exists(Path.Combine(dir, ".raltefen_install")));

@@ -14,8 +14,7 @@ namespace PririRex
         {
             // Only an install is deleted: a folder the install would take, holding its marker or
             // the client.
-            if (root == null || !PatcherForm.SafeInstallDir(root)
-                || !(File.Exists(Path.Combine(root, ".raltefen_install")) || File.Exists(Path.Combine(root, "metin2client.exe"))))
+            if (!PatcherForm.SafeInstallDir(root) || !PatcherForm.Installed(root))
                 return "Aici nu e o instalare RALTEFEN, așa că nu șterg nimic.";
             if (PatcherForm.GameRunning(root)) return "Jocul este deschis. Închide-l, apoi încearcă din nou.";
             root = Path.GetFullPath(root).TrimEnd('\\');
