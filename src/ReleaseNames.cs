@@ -14,12 +14,12 @@ namespace PririRex
 
         // A '/'-separated path with no empty, "." or ".." part, no drive, root or '\', and no
         // character Windows refuses. Windows drops a trailing dot or space, which would turn
-        // ".. " into "..", so a part may not end in one.
+        // ".. " into "..", so a part may not end in one; that also refuses "." and "..".
         public static bool Safe(string rel)
         {
             if (string.IsNullOrEmpty(rel)) return false;
             foreach (string part in rel.Split('/'))
-                if (part.Length == 0 || part == "." || part == ".." || part.EndsWith(".") || part.EndsWith(" ")
+                if (part.Length == 0 || part.EndsWith(".") || part.EndsWith(" ")
                     || part.Any(c => c < 32 || Forbidden.IndexOf(c) >= 0)) return false;
             return true;
         }
