@@ -738,9 +738,9 @@ namespace PririRex
             Button("Instalează", delegate
             {
                 // This runs on the UI thread, from the button press.
-                string dir = folder.Text.Trim();
-                if (!ValidDir(dir)) { State("Unde instalăm RALTEFEN?", "Calea nu e bună: alege un folder de pe un disc al tău.", Config.Red); return; }
-                string final = Path.GetFullPath(dir);
+                string typed = folder.Text.Trim();
+                if (!ValidDir(typed)) { State("Unde instalăm RALTEFEN?", "Calea nu e bună: alege un folder de pe un disc al tău.", Config.Red); return; }
+                string final = Path.GetFullPath(typed);
                 // A non-empty folder that is not already an install gets a RALTEFEN2 subfolder.
                 // Install applies the same rule again to the text it is given.
                 if (Directory.Exists(final) && Directory.EnumerateFileSystemEntries(final).Any() &&
@@ -755,7 +755,7 @@ namespace PririRex
                 folder.Visibility = System.Windows.Visibility.Hidden;
                 installing = true;
                 // installing drives the busy bar and is cleared however Install ends.
-                Task.Run(delegate { Guard(delegate { try { Install(dir); } finally { installing = false; } }); });
+                Task.Run(delegate { Guard(delegate { try { Install(typed); } finally { installing = false; } }); });
             });
         }
 
