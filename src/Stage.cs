@@ -90,7 +90,7 @@ namespace PririRex {
       using (var layout = new StreamReader(fs))
         for (string line; (line = layout.ReadLine()) != null;) {
           var p = line.Split(' ');
-          double Bg(int i) {
+          double Number(int i) {
             return double.Parse(p[i], inv);
           }
           switch (p[0]) {
@@ -98,25 +98,25 @@ namespace PririRex {
               Add(Root, p[1], 0, 0, w, h, false);
               break;
             case "B":
-              Boards[p[1]] = new System.Drawing.Rectangle((int) Bg(2), (int) Bg(3), (int) Bg(4), (int) Bg(5));
+              Boards[p[1]] = new System.Drawing.Rectangle((int) Number(2), (int) Number(3), (int) Number(4), (int) Number(5));
               break;
             case "A":
               at[p[1]] = new Piece {
-                X = Bg(2), Y = Bg(3), W = Bg(4), H = Bg(5)
+                X = Number(2), Y = Number(3), W = Number(4), H = Number(5)
               };
               break;
             case "G":
               at[p[1]] = new Piece {
-                Img = Add(Root, "light_flame.png", Bg(2), Bg(3), Bg(4), Bg(5), true), X = Bg(2), Y = Bg(3), W = Bg(4), H = Bg(5)
+                Img = Add(Root, "light_flame.png", Number(2), Number(3), Number(4), Number(5), true), X = Number(2), Y = Number(3), W = Number(4), H = Number(5)
               };
               break;
             case "F":
               fliers.Add((p[1], Flight()));
               break;
             case "S":
-              var piece = Add(Root, p[2], Bg(3), Bg(4), Bg(5), Bg(6));
+              var piece = Add(Root, p[2], Number(3), Number(4), Number(5), Number(6));
               at[p[1]] = new Piece {
-                Img = piece, X = Bg(3), Y = Bg(4), W = Bg(5), H = Bg(6)
+                Img = piece, X = Number(3), Y = Number(4), W = Number(5), H = Number(6)
               };
               if (Winds.TryGetValue(p[1], out var pennant)) {
                 var wind = new WindEffect(Picture(pennant.File), pennant.Frequency, pennant.Amplitude, pennant.Gust, pennant.Harmonic);
@@ -379,32 +379,33 @@ namespace PririRex {
 
       // The lantern above the gate, and the two lanterns on the boards with their tassels.
       {
-        var L = at["Chochin0"];
-        var Gg = at["ChochinGlow0"];
+        var lantern = at["Chochin0"];
+        var lanternGlow = at["ChochinGlow0"];
         // Dividing by 1 + .35 keeps the swing within ±5.5 degrees. The card lanterns do the same
         // with 1.3 for ±2.4 degrees.
         double th = 5.5 * (Math.Sin(t * .85 + .4) + .35 * Math.Sin(t * .85 * 2.3 + .68)) / 1.35;
 
-        var pivot = Hang(L, L.X + L.W / 2, L.Y, th, Gg.X + Gg.W / 2 - (L.X + L.W / 2), Gg.Y + Gg.H / 2 - L.Y);
-        Place(Gg.Img, pivot.X - Gg.W / 2, pivot.Y - Gg.H / 2);
-        Gg.Img.Opacity = .42 * (.8 + .14 * Math.Sin(t * 2.1) + .06 * Math.Sin(t * 5.3));
+        var pivot = Hang(lantern, lantern.X + lantern.W / 2, lantern.Y, th, lanternGlow.X + lanternGlow.W / 2 - (lantern.X + lantern.W / 2),
+                         lanternGlow.Y + lanternGlow.H / 2 - lantern.Y);
+        Place(lanternGlow.Img, pivot.X - lanternGlow.W / 2, pivot.Y - lanternGlow.H / 2);
+        lanternGlow.Img.Opacity = .42 * (.8 + .14 * Math.Sin(t * 2.1) + .06 * Math.Sin(t * 5.3));
 
         for (var i = 0; i < 2; i++) {
           var side = i == 0 ? "L" : "R";
-          var Cp = at["CardLantern" + side];
-          var Ct = at["CardTassel" + side];
-          var Cg = at["CardGlow" + side];
+          var cardLantern = at["CardLantern" + side];
+          var tassel = at["CardTassel" + side];
+          var cardGlow = at["CardGlow" + side];
           var drift = i == 0 ? 0 : 1.9;
           var ac = 2.4 * (Math.Sin(t * .95 + drift) + .3 * Math.Sin(t * .95 * 2.1 + drift * 1.3)) / 1.3;
           var ang = ac + 1.44 * Math.Sin(t * .95 * 1.4 - .9 + drift);
-          var pv = Hang(Cp, Cp.X + Cp.W / 2, Cp.Y, ac, Cg.X + Cg.W / 2 - (Cp.X + Cp.W / 2),
-                        Cg.Y + Cg.H / 2 - Cp.Y);
+          var pv = Hang(cardLantern, cardLantern.X + cardLantern.W / 2, cardLantern.Y, ac, cardGlow.X + cardGlow.W / 2 - (cardLantern.X + cardLantern.W / 2),
+                        cardGlow.Y + cardGlow.H / 2 - cardLantern.Y);
           var s = ac * Math.PI / 180;
 
           // The tassel hangs from the lantern's bottom centre, rotated with it, and swings by its
           // own extra angle.
-          Hang(Ct, (Cp.X + Cp.W / 2 - Cp.H * Math.Sin(s)), Cp.Y + Cp.H * Math.Cos(s), ang);
-          Place(Cg.Img, pv.X - Cg.W / 2, pv.Y - Cg.H / 2);
+          Hang(tassel, cardLantern.X + cardLantern.W / 2 - cardLantern.H * Math.Sin(s), cardLantern.Y + cardLantern.H * Math.Cos(s), ang);
+          Place(cardGlow.Img, pv.X - cardGlow.W / 2, pv.Y - cardGlow.H / 2);
         }
 
         // The loose petals, each with its own skew on its own clock.
