@@ -118,7 +118,7 @@ namespace PririRex
         readonly Rectangle card, left, right;
         readonly Rectangle button, well, change, close, minimize, music;
         readonly Rectangle[] rows = new Rectangle[5];
-        readonly Rectangle[] tools = new Rectangle[3];
+        readonly Rectangle[] tools = new Rectangle[ToolNames.Length];
         Rectangle statusBox; string statusShown; bool statusOut; double statusAt = -9;
         EmberBar bar;
         readonly float dpi;
@@ -176,7 +176,7 @@ namespace PririRex
         // One frame. Only the still overlay - board paint, text and icons -
         // is re-rasterised from a System.Drawing buffer.
         // ------------------------------------------------------------------
-        readonly System.Diagnostics.Stopwatch clock = System.Diagnostics.Stopwatch.StartNew();
+        readonly Stopwatch clock = Stopwatch.StartNew();
         readonly Stopwatch perf = Environment.GetEnvironmentVariable("RALTEFEN_PERF") == "1" ? Stopwatch.StartNew() : null;
         string[] steps;
         double lastFrame; int perfFrames, redraws; bool paintFailed, dirty = true;
@@ -563,7 +563,7 @@ namespace PririRex
             else if (h == "tool_2") AskUninstall();
             else if (h.StartsWith("prev") || h.StartsWith("next"))
             {
-                try { settings.Step(settings.Options[(int)(h[4] - '0')], h.StartsWith("prev") ? -1 : 1); }
+                try { settings.Step(settings.Options[h[4] - '0'], h.StartsWith("prev") ? -1 : 1); }
                 catch (Exception x) { status = "Setarea nu s-a salvat"; detail = Plain(x); statusColor = Config.Red; }
             }
             return true;
@@ -609,7 +609,7 @@ namespace PririRex
         /// The colour falls back to gold when none is given.
         /// </summary>
         void State(string s, string d = "", Color? c = null) { Ui(delegate { status = s; detail = d; statusColor = c ?? Config.Gold; }); }
-        void Bar(double p, string i) { Ui(delegate { progress = p; info = i; }); }
+        void Bar(double p, string line) { Ui(delegate { progress = p; info = line; }); }
         void Button(string text, Action action) { Ui(delegate { primaryText = text; primaryAction = action; }); }
         void Row(int i, string value, string gem) { Ui(delegate { rowValue[i] = value; rowGem[i] = gem; }); }
         /// <summary>
@@ -1353,7 +1353,7 @@ namespace PririRex
                     if (process == IntPtr.Zero) continue;
                     try
                     {
-                        var path = new System.Text.StringBuilder(1024);
+                        var path = new StringBuilder(1024);
                         int size = path.Capacity;
                         if (QueryFullProcessImageName(process, 0, path, ref size) &&
                             string.Equals(path.ToString(), client, StringComparison.OrdinalIgnoreCase)) return true;
@@ -1366,7 +1366,7 @@ namespace PririRex
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern IntPtr OpenProcess(int access, bool inherit, int pid);
         [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-        static extern bool QueryFullProcessImageName(IntPtr process, int flags, System.Text.StringBuilder name, ref int size);
+        static extern bool QueryFullProcessImageName(IntPtr process, int flags, StringBuilder name, ref int size);
         [DllImport("kernel32.dll")]
         static extern bool CloseHandle(IntPtr handle);
 
